@@ -11,6 +11,10 @@ public sealed record QueueStateMessage(
     long TotalBytes,
     bool OffersThumbnails = false,
     string? LaneId = null);
+/// <summary>
+/// One waiting item; OriginalFileName is what the Vault's incoming queue shows.
+/// </summary>
+public sealed record QueuedItemMessage(string ItemId, string OriginalFileName, long Size);
 public sealed record QueueThumbnailsWantedMessage(IReadOnlyList<string> ItemIds);
 /// <summary>
 /// A null JpegBase64 means no thumbnail came for that item.

@@ -26,6 +26,15 @@ public sealed record VaultReceipt(
     string? SignatureBase64 = null);
 
 /// <summary>
+/// The vault's receipt-signing public key as the sender pins it; KeyId is derived from the key.
+/// </summary>
+public sealed record ReceiptSigningIdentity(
+    int Version,
+    string Algorithm,
+    string KeyId,
+    string PublicKeySpkiBase64);
+
+/// <summary>
 /// Verifying a vault's signed claim that it holds an item.
 /// </summary>
 public static class ReceiptSignatureVerifier
@@ -49,19 +58,18 @@ public static class ReceiptSignatureVerifier
         ArgumentNullException.ThrowIfNull(receipt);
         ArgumentNullException.ThrowIfNull(identity);
 
-        // The name a vault's pinned identity carries must be the name of the
-        // key it actually holds — never one travelling with the receipt.
-        if (!SameIdentity(CreateIdentityFromConfiguration(identity), identity)
-            || !string.Equals(receipt.SignatureAlgorithm, identity.Algorithm, StringComparison.Ordinal)
-            || !string.Equals(receipt.SigningKeyId, identity.KeyId, StringComparison.Ordinal)
-            || string.IsNullOrWhiteSpace(receipt.SignatureBase64))
-            return false;
-
         // Declared outside the try so the finally block can clear whichever buffers were already
         // allocated when a decode or import throws.
         byte[]? publicKey = null, signature = null, canonical = null;
         try
         {
+            // The name a vault's pinned identity carries must be the name of the
+            // key it actually holds — never one travelling with the receipt.
+            if (!SameIdentity(CreateIdentityFromConfiguration(identity), identity)
+                || !string.Equals(receipt.SignatureAlgorithm, identity.Algorithm, StringComparison.Ordinal)
+                || !string.Equals(receipt.SigningKeyId, identity.KeyId, StringComparison.Ordinal)
+                || string.IsNullOrWhiteSpace(receipt.SignatureBase64))
+                return false;
             publicKey = Convert.FromBase64String(identity.PublicKeySpkiBase64);
             signature = Convert.FromBase64String(receipt.SignatureBase64);
             canonical = CreateCanonicalBytes(receipt);
@@ -154,8 +162,8 @@ public static class ReceiptSignatureVerifier
         writer.Write(receipt.Size);
         // The hash is lowercased and backslashes become slashes before signing, so "AB" against
         // "ab" or "a\b" against "a/b" still verify alike.
-        WriteCanonicalString(writer, receipt.Sha256.ToLowerInvariant());
-        WriteCanonicalString(writer, receipt.StoredRelativePath.Replace('\\', '/'));
+        WriteCanonicalString(writer, receipt.Sha256?.ToLowerInvariant()!);
+        WriteCanonicalString(writer, receipt.StoredRelativePath?.Replace('\\', '/')!);
         // Ticks come from the UTC value, so the same instant sent with a different offset still
         // yields identical bytes.
         writer.Write(receipt.ProtectedUtc.UtcDateTime.Ticks);

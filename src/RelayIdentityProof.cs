@@ -21,7 +21,7 @@ public static class RelayIdentityProof
 
     /// <summary>Byte string actually signed for a nonce plus a direction/purpose context, so
     /// a signature valid in one context can never be replayed in another.</summary>
-    private static byte[] BytesToSign(byte[] nonce, string context)
+    internal static byte[] BytesToSign(byte[] nonce, string context)
     {
         // A null context is signed as empty, so null and "" give interchangeable signatures.
         byte[] contextBytes = Encoding.UTF8.GetBytes(context ?? string.Empty);

@@ -24,3 +24,6 @@ public sealed record RelaySessionReadyMessage(string SessionId, string Message);
 
 /// <summary>Relay to either party when a request is refused.</summary>
 public sealed record RelayFaultMessage(string Code, string Reason);
+
+/// <summary>The empty body of relay-ping and relay-pong.</summary>
+public sealed record RelayProbe;
