@@ -10,9 +10,16 @@ switch (args.FirstOrDefault())
             await Task.Delay(Timeout.Infinite);
         }
         break;
+    case "relay":
+        using (RelayStandIn.Start(args[1..]))
+        {
+            await Task.Delay(Timeout.Infinite);
+        }
+        break;
     default:
         Console.Error.WriteLine("usage: vault [--state DIR] [--port N] [--vault-id ID] [--approve FINGERPRINT]... "
-            + "[--limit BYTES_PER_SECOND] [--say TEXT]... [--relay HOST:PORT --relay-pin SPKI]");
+            + "[--limit BYTES_PER_SECOND] [--say TEXT]... [--relay HOST:PORT --relay-pin SPKI]"
+            + Environment.NewLine + "       relay [--state DIR] [--port N]");
         return 2;
 }
 return 0;

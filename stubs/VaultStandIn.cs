@@ -69,7 +69,52 @@ public sealed class VaultStandIn : IDisposable
         Console.WriteLine($"vault {vault.vaultId} listening on 127.0.0.1:{vault.Port}");
         Console.WriteLine($"pin (transport SPKI): {vault.PublicKeySpkiBase64}");
         _ = vault.AcceptAsync();
+        if (options["relay"].LastOrDefault() is { } relay)
+        {
+            _ = vault.HoldRelayAsync(relay, options["relay-pin"].Last());
+        }
         return vault;
+    }
+
+    /// <summary>Keeps a registration at the relay, dialling again whenever the held line ends or fails.</summary>
+    private async Task HoldRelayAsync(string relay, string pin)
+    {
+        (string host, int port) = Options.Endpoint(relay);
+        while (!stopping.IsCancellationRequested)
+        {
+            try
+            {
+                (RelayConnection line, byte[] nonce) = await VaultRelayClient.DialAsync(host, port, pin, stopping.Token);
+                using (line)
+                {
+                    await VaultRelayClient.HoldOpenAsync(line, nonce, identity, vaultId, (incoming, cancellationToken) =>
+                    {
+                        _ = ServeRelayedAsync(host, port, pin, incoming);
+                        return Task.CompletedTask;
+                    }, stopping.Token);
+                }
+            }
+            catch (Exception exception) when (!stopping.IsCancellationRequested)
+            {
+                Console.WriteLine($"relay line: {exception.Message}");
+            }
+            await Task.Delay(TimeSpan.FromSeconds(1));
+        }
+    }
+
+    private async Task ServeRelayedAsync(string host, int port, string pin, RelayIncomingSenderMessage incoming)
+    {
+        try
+        {
+            using RelayConnection session = await VaultRelayClient.OpenSessionAsync(
+                host, port, pin, identity, vaultId, incoming.SessionId, stopping.Token);
+            Console.WriteLine($"sender {incoming.SenderAddress} through the relay, session {incoming.SessionId}");
+            await ServeAsync(session.Stream);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            Console.WriteLine($"relay session {incoming.SessionId}: {exception.Message}");
+        }
     }
 
     private async Task AcceptAsync()
