@@ -56,40 +56,15 @@ public sealed class VaultFrameStream : IAsyncDisposable
         this.stream = stream;
     }
 
-    public async Task WriteControlAsync<T>(string type, T body, CancellationToken cancellationToken)
-    {
-        byte[] payload = JsonSerializer.SerializeToUtf8Bytes(new { type, body }, JsonSerializerOptions.Web);
-        await writing.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            await WriteFrameAsync(payload, cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            writing.Release();
-        }
-    }
+    public Task WriteControlAsync<T>(string type, T body, CancellationToken cancellationToken) =>
+        WriteFramesAsync([Control(type, body)], cancellationToken);
 
-    public async Task WriteChunkAsync(
+    public Task WriteChunkAsync(
         string itemId,
         long offset,
         ReadOnlyMemory<byte> data,
-        CancellationToken cancellationToken)
-    {
-        byte[] header = JsonSerializer.SerializeToUtf8Bytes(
-            new { type = "chunk", body = new ChunkMessage(itemId, offset, data.Length) },
-            JsonSerializerOptions.Web);
-        await writing.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            await WriteFrameAsync(header, cancellationToken).ConfigureAwait(false);
-            await WriteFrameAsync(data, cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            writing.Release();
-        }
-    }
+        CancellationToken cancellationToken) =>
+        WriteFramesAsync([Control("chunk", new ChunkMessage(itemId, offset, data.Length)), data], cancellationToken);
 
     /// <summary>The next control frame, or null when the stream ends cleanly before one starts.</summary>
     public async Task<VaultFrame?> ReadControlAsync(CancellationToken cancellationToken)
@@ -119,13 +94,28 @@ public sealed class VaultFrameStream : IAsyncDisposable
         return data;
     }
 
-    private async Task WriteFrameAsync(ReadOnlyMemory<byte> payload, CancellationToken cancellationToken)
+    private static byte[] Control<T>(string type, T body) =>
+        JsonSerializer.SerializeToUtf8Bytes(new { type, body }, JsonSerializerOptions.Web);
+
+    /// <summary>Writes the frames back to back, with no other write between them.</summary>
+    private async Task WriteFramesAsync(ReadOnlyMemory<byte>[] payloads, CancellationToken cancellationToken)
     {
         byte[] length = new byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(length, payload.Length);
-        await stream.WriteAsync(length, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(payload, cancellationToken).ConfigureAwait(false);
-        await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
+        await writing.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            foreach (ReadOnlyMemory<byte> payload in payloads)
+            {
+                BinaryPrimitives.WriteInt32BigEndian(length, payload.Length);
+                await stream.WriteAsync(length, cancellationToken).ConfigureAwait(false);
+                await stream.WriteAsync(payload, cancellationToken).ConfigureAwait(false);
+            }
+            await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            writing.Release();
+        }
     }
 
     private async Task<byte[]?> ReadFrameAsync(int maximum, CancellationToken cancellationToken)

@@ -243,13 +243,13 @@ public sealed class VaultStandIn : IDisposable
             VaultFrame frame = await frames.ReadControlAsync(cancellationToken)
                                ?? throw new EndOfStreamException("The sender left before its previews.");
             QueueThumbnailMessage thumb = frame.Read<QueueThumbnailMessage>();
-            if (thumb.JpegBase64 is not null)
+            byte[]? preview = thumb.JpegBase64 is null ? null : Convert.FromBase64String(thumb.JpegBase64);
+            if (preview is not null)
             {
                 await File.WriteAllBytesAsync(Path.Combine(state, "previews", FileNameOf(thumb.ItemId) + ".jpg"),
-                    Convert.FromBase64String(thumb.JpegBase64), cancellationToken);
+                    preview, cancellationToken);
             }
-            Console.WriteLine($"preview {thumb.ItemId}: "
-                + (thumb.JpegBase64 is null ? "none" : $"{Convert.FromBase64String(thumb.JpegBase64).Length} bytes"));
+            Console.WriteLine($"preview {thumb.ItemId}: " + (preview is null ? "none" : $"{preview.Length} bytes"));
         }
     }
 
