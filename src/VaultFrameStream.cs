@@ -31,7 +31,7 @@ public sealed class VaultFrame
 
     public T Read<T>() =>
         body.Deserialize<T>(JsonSerializerOptions.Web)
-        ?? throw new VaultProtocolException("bad_request", $"The '{Type}' frame has no body.");
+        ?? throw new VaultProtocolException(VaultFaultCodes.BadRequest, $"The '{Type}' frame has no body.");
 }
 
 /// <summary>
@@ -64,7 +64,7 @@ public sealed class VaultFrameStream : IAsyncDisposable
         long offset,
         ReadOnlyMemory<byte> data,
         CancellationToken cancellationToken) =>
-        WriteFramesAsync([Control("chunk", new ChunkMessage(itemId, offset, data.Length)), data], cancellationToken);
+        WriteFramesAsync([Control(VaultMessageTypes.Chunk, new ChunkMessage(itemId, offset, data.Length)), data], cancellationToken);
 
     /// <summary>The next control frame, or null when the stream ends cleanly before one starts.</summary>
     public async Task<VaultFrame?> ReadControlAsync(CancellationToken cancellationToken)
@@ -76,7 +76,7 @@ public sealed class VaultFrameStream : IAsyncDisposable
             return null;
         }
         Envelope envelope = JsonSerializer.Deserialize<Envelope>(payload, JsonSerializerOptions.Web)
-                            ?? throw new VaultProtocolException("bad_request", "A control frame was empty.");
+                            ?? throw new VaultProtocolException(VaultFaultCodes.BadRequest, "A control frame was empty.");
         return new VaultFrame(envelope.Type, envelope.Body);
     }
 
@@ -88,7 +88,7 @@ public sealed class VaultFrameStream : IAsyncDisposable
         if (data.Length != chunk.Length)
         {
             throw new VaultProtocolException(
-                "bad_request",
+                VaultFaultCodes.BadRequest,
                 $"A chunk announced {chunk.Length} bytes and carried {data.Length}.");
         }
         return data;
@@ -134,7 +134,7 @@ public sealed class VaultFrameStream : IAsyncDisposable
         uint size = BinaryPrimitives.ReadUInt32BigEndian(length);
         if (size > maximum)
         {
-            throw new VaultProtocolException("too_large", $"A frame of {size} bytes is over the {maximum}-byte limit.");
+            throw new VaultProtocolException(VaultFaultCodes.TooLarge, $"A frame of {size} bytes is over the {maximum}-byte limit.");
         }
         byte[] payload = new byte[size];
         await stream.ReadExactlyAsync(payload, cancellationToken).ConfigureAwait(false);

@@ -117,14 +117,14 @@ public static class VaultRelayClient
             var frames = new VaultFrameStream(ssl);
             var challenge = await ReadOrFaultAsync(frames, cancellationToken)
                 .ConfigureAwait(false);
-            if (challenge.Type != "relay-challenge")
-                throw new VaultProtocolException("relay_bad_request",
+            if (challenge.Type != RelayMessageTypes.Challenge)
+                throw new VaultProtocolException(RelayFaultCodes.BadRequest,
                     $"The relay opened with '{challenge.Type}'.");
             var body = challenge.Read<RelayChallengeMessage>();
             // Any version other than 1 is refused before a nonce is handed back, so no proof is
             // ever signed for a protocol this code does not speak.
             if (body.ProtocolVersion != 1)
-                throw new VaultProtocolException("relay_protocol_mismatch",
+                throw new VaultProtocolException(RelayFaultCodes.ProtocolMismatch,
                     $"That relay speaks version {body.ProtocolVersion}; this program speaks 1.");
             return (
                 new RelayConnection(client, ssl, frames)
@@ -178,7 +178,7 @@ public static class VaultRelayClient
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentNullException.ThrowIfNull(onIncomingSender);
         await connection.Frames.WriteControlAsync(
-            "relay-register-vault",
+            RelayMessageTypes.RegisterVault,
             new RelayRegisterVaultMessage(
                 1,
                 vaultId,
@@ -188,8 +188,8 @@ public static class VaultRelayClient
         ).ConfigureAwait(false);
         var accepted = await ReadOrFaultAsync(connection.Frames, cancellationToken)
             .ConfigureAwait(false);
-        if (accepted.Type != "relay-registered")
-            throw new VaultProtocolException("relay_bad_request",
+        if (accepted.Type != RelayMessageTypes.Registered)
+            throw new VaultProtocolException(RelayFaultCodes.BadRequest,
                 $"The relay answered registration with '{accepted.Type}'.");
 
         // The one wait in a listener that is neither spending anything nor
@@ -214,7 +214,7 @@ public static class VaultRelayClient
                 }
                 catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
                 {
-                    throw new VaultProtocolException("relay_line_silent",
+                    throw new VaultProtocolException(RelayFaultCodes.LineSilent,
                         $"The rendezvous has said nothing for {(int)silence.TotalSeconds}s. "
                         + "The line is dead even if the socket says otherwise; redialling.");
                 }
@@ -225,7 +225,7 @@ public static class VaultRelayClient
             // Unrecognised frame types are ignored so the listener keeps running.
             switch (frame.Type)
             {
-                case "relay-incoming-sender":
+                case RelayMessageTypes.IncomingSender:
                     // The callback is awaited in the loop, so the next frame and any ping reply
                     // wait until it finishes. A slow handler can therefore trip the relay's own
                     // liveness checks.
@@ -233,11 +233,11 @@ public static class VaultRelayClient
                         frame.Read<RelayIncomingSenderMessage>(),
                         cancellationToken).ConfigureAwait(false);
                     break;
-                case "relay-ping":
+                case RelayMessageTypes.Ping:
                     await connection.Frames.WriteControlAsync(
-                        "relay-pong", new RelayProbe(), cancellationToken).ConfigureAwait(false);
+                        RelayMessageTypes.Pong, new RelayProbe(), cancellationToken).ConfigureAwait(false);
                     break;
-                case "relay-fault":
+                case RelayMessageTypes.Fault:
                     var fault = frame.Read<RelayFaultMessage>();
                     throw new VaultProtocolException(fault.Code, fault.Reason);
             }
@@ -263,7 +263,7 @@ public static class VaultRelayClient
         try
         {
             await connection.Frames.WriteControlAsync(
-                "relay-open-session",
+                RelayMessageTypes.OpenSession,
                 new RelayOpenSessionMessage(
                     1,
                     vaultId,
@@ -304,7 +304,7 @@ public static class VaultRelayClient
         try
         {
             await connection.Frames.WriteControlAsync(
-                "relay-connect", new RelayConnectMessage(1, vaultId), cancellationToken)
+                RelayMessageTypes.ConnectToVault, new RelayConnectMessage(1, vaultId), cancellationToken)
                 .ConfigureAwait(false);
             await ExpectSessionReadyAsync(connection.Frames, cancellationToken).ConfigureAwait(false);
             return connection;
@@ -321,8 +321,8 @@ public static class VaultRelayClient
         CancellationToken cancellationToken)
     {
         var reply = await ReadOrFaultAsync(frames, cancellationToken).ConfigureAwait(false);
-        if (reply.Type != "relay-session-ready")
-            throw new VaultProtocolException("relay_bad_request",
+        if (reply.Type != RelayMessageTypes.SessionReady)
+            throw new VaultProtocolException(RelayFaultCodes.BadRequest,
                 $"The relay answered with '{reply.Type}' instead of putting the call through.");
     }
 
@@ -332,11 +332,11 @@ public static class VaultRelayClient
         CancellationToken cancellationToken)
     {
         var frame = await frames.ReadControlAsync(cancellationToken).ConfigureAwait(false)
-            ?? throw new VaultProtocolException("relay_internal_error",
+            ?? throw new VaultProtocolException(RelayFaultCodes.InternalError,
                 "The relay closed the connection without answering.");
         // A relay-fault is raised as an exception carrying the relay's own code and reason, so
         // every caller of this helper sees refusals as failures.
-        if (frame.Type == "relay-fault")
+        if (frame.Type == RelayMessageTypes.Fault)
         {
             var fault = frame.Read<RelayFaultMessage>();
             throw new VaultProtocolException(fault.Code, fault.Reason);

@@ -73,9 +73,9 @@ public sealed partial class VaultSenderConnection
     {
         VaultFrame frame = await _frames.ReadControlAsync(cancellationToken).ConfigureAwait(false)
                            ?? throw new VaultProtocolException(
-                               "internal_error",
+                               VaultFaultCodes.InternalError,
                                "The Vault closed the connection unexpectedly.");
-        if (frame.Type == "fault")
+        if (frame.Type == VaultMessageTypes.Fault)
         {
             FaultMessage fault = frame.Read<FaultMessage>();
             throw new VaultProtocolException(fault.Code, fault.Reason);

@@ -160,23 +160,23 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
 
             // Created only after TLS succeeds, so no frame ever crosses the transport unencrypted.
             VaultFrameStream frames = new(ssl);
-            await frames.WriteControlAsync("hello", hello, cancellationToken).ConfigureAwait(false);
+            await frames.WriteControlAsync(VaultMessageTypes.Hello, hello, cancellationToken).ConfigureAwait(false);
             VaultFrame answer = await frames.ReadControlAsync(cancellationToken).ConfigureAwait(false)
                                 ?? throw new VaultProtocolException(
-                                    "internal_error",
+                                    VaultFaultCodes.InternalError,
                                     "The Vault closed the connection without answering.");
 
             // A fault is checked first so that the Vault's own code and reason reach the caller,
             // rather than a generic unexpected-type error.
-            if (answer.Type == "fault")
+            if (answer.Type == VaultMessageTypes.Fault)
             {
                 var fault = answer.Read<FaultMessage>();
                 throw new VaultProtocolException(fault.Code, fault.Reason);
             }
-            if (answer.Type != "hello-ack")
+            if (answer.Type != VaultMessageTypes.HelloAck)
             {
                 throw new VaultProtocolException(
-                    "bad_request",
+                    VaultFaultCodes.BadRequest,
                     $"The Vault answered hello with '{answer.Type}'.");
             }
 
@@ -243,7 +243,7 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
         try
         {
             await _frames.WriteControlAsync(
-                "queue-state",
+                VaultMessageTypes.QueueState,
                 new QueueStateMessage(waiting, waiting.Sum(item => item.Size), offering, laneId),
                 cancellationToken).ConfigureAwait(false);
             if (!offering)
@@ -251,10 +251,10 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
                 return;
             }
             VaultFrame? wanted = await _frames.ReadControlAsync(cancellationToken).ConfigureAwait(false);
-            if (wanted is null || wanted.Type != "queue-thumbs-wanted")
+            if (wanted is null || wanted.Type != VaultMessageTypes.QueueThumbnailsWanted)
             {
                 throw new VaultProtocolException(
-                    "bad_request",
+                    VaultFaultCodes.BadRequest,
                     $"The Vault answered the queue report with '{wanted?.Type ?? "nothing"}'.");
             }
             QueueThumbnailsWantedMessage request = wanted.Read<QueueThumbnailsWantedMessage>();
@@ -286,7 +286,7 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
                     data = null; // the Vault would discard an oversized preview anyway
                 }
                 await _frames.WriteControlAsync(
-                    "queue-thumb",
+                    VaultMessageTypes.QueueThumbnail,
                     new QueueThumbnailMessage(itemId, data is null ? null : Convert.ToBase64String(data)),
                     cancellationToken).ConfigureAwait(false);
             }
@@ -320,10 +320,10 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
         {
             // One request/reply pair on the shared frame stream. A reply of any other type is
             // dropped rather than read as something else.
-            await _frames.WriteControlAsync("chat-up", new ChatUpMessage(outgoing), cancellationToken)
+            await _frames.WriteControlAsync(VaultMessageTypes.ChatUp, new ChatUpMessage(outgoing), cancellationToken)
                 .ConfigureAwait(false);
             VaultFrame? answer = await _frames.ReadControlAsync(cancellationToken).ConfigureAwait(false);
-            if (answer is null || answer.Type != "chat-down")
+            if (answer is null || answer.Type != VaultMessageTypes.ChatDown)
             {
                 return Array.Empty<ChatMessage>();
             }
@@ -389,13 +389,13 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
             fileHashSha256,
             info.LastWriteTimeUtc,
             category);
-        await _frames.WriteControlAsync("offer", offer, cancellationToken).ConfigureAwait(false);
+        await _frames.WriteControlAsync(VaultMessageTypes.Offer, offer, cancellationToken).ConfigureAwait(false);
 
         VaultFrame answer = await ReadOrFaultAsync(cancellationToken).ConfigureAwait(false);
-        if (answer.Type != "offer-ack")
+        if (answer.Type != VaultMessageTypes.OfferAck)
         {
             throw new VaultProtocolException(
-                "bad_request",
+                VaultFaultCodes.BadRequest,
                 $"The Vault answered an offer with '{answer.Type}'.");
         }
 
@@ -417,22 +417,22 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
 
         // Sent only after the last chunk; the Vault answers with a receipt, a rejection, or a
         // fault, which ReadOrFaultAsync raises as an exception.
-        await _frames.WriteControlAsync("complete", new CompleteMessage(itemId), cancellationToken)
+        await _frames.WriteControlAsync(VaultMessageTypes.Complete, new CompleteMessage(itemId), cancellationToken)
             .ConfigureAwait(false);
         VaultFrame final = await ReadOrFaultAsync(cancellationToken).ConfigureAwait(false);
-        if (final.Type == "receipt")
+        if (final.Type == VaultMessageTypes.Receipt)
         {
             ReceiptMessage receipt = final.Read<ReceiptMessage>();
             return new VaultSendOutcome(true, false, receipt.ReceiptJson, "Protected by the Vault.",
                 ack.ResumeOffset);
         }
-        if (final.Type == "rejected")
+        if (final.Type == VaultMessageTypes.Rejected)
         {
             RejectedMessage rejected = final.Read<RejectedMessage>();
             return new VaultSendOutcome(false, false, null, rejected.Reason, ack.ResumeOffset);
         }
         throw new VaultProtocolException(
-            "bad_request",
+            VaultFaultCodes.BadRequest,
             $"The Vault ended a transfer with '{final.Type}'.");
     }
 
@@ -443,7 +443,7 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
         {
             // Only I/O failures are swallowed, since the peer may already have gone; cancellation
             // and other errors still propagate.
-            await _frames.WriteControlAsync("bye", new ByeMessage(), cancellationToken).ConfigureAwait(false);
+            await _frames.WriteControlAsync(VaultMessageTypes.Bye, new ByeMessage(), cancellationToken).ConfigureAwait(false);
         }
         catch (System.IO.IOException)
         {

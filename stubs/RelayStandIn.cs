@@ -73,22 +73,22 @@ public sealed class RelayStandIn : IDisposable
                 }, cancellationToken);
                 VaultFrameStream frames = new(ssl);
                 byte[] nonce = RelayIdentityProof.CreateNonce();
-                await frames.WriteControlAsync("relay-challenge", new RelayChallengeMessage(
+                await frames.WriteControlAsync(RelayMessageTypes.Challenge, new RelayChallengeMessage(
                     VaultRelayProtocol.Version, Convert.ToBase64String(nonce), DateTimeOffset.UtcNow), cancellationToken);
                 VaultFrame? first = await frames.ReadControlAsync(cancellationToken);
                 RelayFaultMessage? fault = first?.Type switch
                 {
                     null => null,
-                    "relay-register-vault" => await HoldLinkAsync(frames, nonce, first.Read<RelayRegisterVaultMessage>()),
-                    "relay-connect" => await ConnectAsync(ssl, frames, first.Read<RelayConnectMessage>(),
+                    RelayMessageTypes.RegisterVault => await HoldLinkAsync(frames, nonce, first.Read<RelayRegisterVaultMessage>()),
+                    RelayMessageTypes.ConnectToVault => await ConnectAsync(ssl, frames, first.Read<RelayConnectMessage>(),
                         client.Client.RemoteEndPoint?.ToString() ?? string.Empty),
-                    "relay-open-session" => await OpenSessionAsync(ssl, frames, nonce, first.Read<RelayOpenSessionMessage>()),
+                    RelayMessageTypes.OpenSession => await OpenSessionAsync(ssl, frames, nonce, first.Read<RelayOpenSessionMessage>()),
                     _ => new RelayFaultMessage(RelayFaultCodes.BadRequest, $"The relay does not take '{first.Type}'."),
                 };
                 if (fault is not null)
                 {
                     Console.WriteLine($"refused: {fault.Code}: {fault.Reason}");
-                    await frames.WriteControlAsync("relay-fault", fault, cancellationToken);
+                    await frames.WriteControlAsync(RelayMessageTypes.Fault, fault, cancellationToken);
                 }
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
@@ -120,7 +120,7 @@ public sealed class RelayStandIn : IDisposable
         using CancellationTokenSource closing = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token);
         try
         {
-            await frames.WriteControlAsync("relay-registered",
+            await frames.WriteControlAsync(RelayMessageTypes.Registered,
                 new RelayRegisteredMessage(register.VaultId, "Registered."), closing.Token);
             _ = PingAsync(frames, closing.Token);
             while (true)
@@ -153,7 +153,7 @@ public sealed class RelayStandIn : IDisposable
             while (true)
             {
                 await Task.Delay(VaultRelayProtocol.ControlPingInterval, cancellationToken);
-                await frames.WriteControlAsync("relay-ping", new RelayProbe(), cancellationToken);
+                await frames.WriteControlAsync(RelayMessageTypes.Ping, new RelayProbe(), cancellationToken);
             }
         }
         catch (Exception exception) when (exception is OperationCanceledException or IOException)
@@ -180,7 +180,7 @@ public sealed class RelayStandIn : IDisposable
         Waiting session = new(connect.VaultId, ssl, frames,
             new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously));
         waiting[sessionId] = session;
-        await link.WriteControlAsync("relay-incoming-sender",
+        await link.WriteControlAsync(RelayMessageTypes.IncomingSender,
             new RelayIncomingSenderMessage(sessionId, senderAddress), stopping.Token);
         Console.WriteLine($"announced sender {senderAddress} to vault {connect.VaultId}, session {sessionId}");
         Task timeout = Task.Delay(VaultRelayProtocol.SessionOpenTimeout, stopping.Token);
@@ -214,8 +214,8 @@ public sealed class RelayStandIn : IDisposable
         try
         {
             RelaySessionReadyMessage ready = new(open.SessionId, "The session is open.");
-            await frames.WriteControlAsync("relay-session-ready", ready, stopping.Token);
-            await session.Frames.WriteControlAsync("relay-session-ready", ready, stopping.Token);
+            await frames.WriteControlAsync(RelayMessageTypes.SessionReady, ready, stopping.Token);
+            await session.Frames.WriteControlAsync(RelayMessageTypes.SessionReady, ready, stopping.Token);
             Console.WriteLine($"session {open.SessionId} open to vault {session.VaultId}");
             await Task.WhenAny(
                 ssl.CopyToAsync(session.Sender, VaultRelayProtocol.PipeBufferBytes, stopping.Token),

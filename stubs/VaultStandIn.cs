@@ -152,14 +152,14 @@ public sealed class VaultStandIn : IDisposable
                 : null;
             VaultFrameStream frames = new(ssl);
             VaultFrame? first = await frames.ReadControlAsync(cancellationToken);
-            if (first?.Type != "hello")
+            if (first?.Type != VaultMessageTypes.Hello)
             {
                 return;
             }
             HelloMessage hello = first.Read<HelloMessage>();
             if (hello.ProtocolVersion != VaultTransferProtocol.Version)
             {
-                await frames.WriteControlAsync("fault", new FaultMessage(VaultFaultCodes.ProtocolMismatch,
+                await frames.WriteControlAsync(VaultMessageTypes.Fault, new FaultMessage(VaultFaultCodes.ProtocolMismatch,
                     $"This vault speaks version {VaultTransferProtocol.Version}, not {hello.ProtocolVersion}."),
                     cancellationToken);
                 return;
@@ -167,7 +167,7 @@ public sealed class VaultStandIn : IDisposable
             if (device is null || !approved.Contains(device))
             {
                 Console.WriteLine($"device {device} waits for approval");
-                await frames.WriteControlAsync("hello-ack", new HelloAckMessage(false, vaultId, "pending",
+                await frames.WriteControlAsync(VaultMessageTypes.HelloAck, new HelloAckMessage(false, vaultId, "pending",
                     $"This device waits for approval at the vault ({device})."), cancellationToken);
                 await frames.ReadControlAsync(cancellationToken); // bye, or the end
                 return;
@@ -175,27 +175,27 @@ public sealed class VaultStandIn : IDisposable
             IReadOnlyList<string> sendFirst = Directory.EnumerateFiles(Path.Combine(state, "partial"))
                 .Select(path => Encoding.UTF8.GetString(Base64Url.DecodeFromChars(Path.GetFileName(path))))
                 .ToList();
-            await frames.WriteControlAsync("hello-ack", new HelloAckMessage(true, vaultId, "approved",
+            await frames.WriteControlAsync(VaultMessageTypes.HelloAck, new HelloAckMessage(true, vaultId, "approved",
                 "Welcome to the vault.", signing, WantsQueueState: true, WantsQueueThumbnails: true, sendFirst, limit),
                 cancellationToken);
 
             Dictionary<string, OfferMessage> offers = new(StringComparer.Ordinal);
-            while (await frames.ReadControlAsync(cancellationToken) is { } frame && frame.Type != "bye")
+            while (await frames.ReadControlAsync(cancellationToken) is { } frame && frame.Type != VaultMessageTypes.Bye)
             {
                 switch (frame.Type)
                 {
-                    case "queue-state":
+                    case VaultMessageTypes.QueueState:
                         await ReceiveQueueAsync(frames, frame.Read<QueueStateMessage>(), cancellationToken);
                         break;
-                    case "chat-up":
+                    case VaultMessageTypes.ChatUp:
                         await ExchangeNotesAsync(frames, frame.Read<ChatUpMessage>(), cancellationToken);
                         break;
-                    case "offer":
+                    case VaultMessageTypes.Offer:
                         OfferMessage offer = frame.Read<OfferMessage>();
                         offers[offer.ItemId] = offer;
-                        await frames.WriteControlAsync("offer-ack", Answer(offer), cancellationToken);
+                        await frames.WriteControlAsync(VaultMessageTypes.OfferAck, Answer(offer), cancellationToken);
                         break;
-                    case "chunk":
+                    case VaultMessageTypes.Chunk:
                         ChunkMessage chunk = frame.Read<ChunkMessage>();
                         byte[] data = await frames.ReadChunkAsync(chunk, cancellationToken);
                         await using (FileStream partial = new(PartialPath(chunk.ItemId), FileMode.OpenOrCreate,
@@ -205,12 +205,12 @@ public sealed class VaultStandIn : IDisposable
                             await partial.WriteAsync(data, cancellationToken);
                         }
                         break;
-                    case "complete":
+                    case VaultMessageTypes.Complete:
                         await CompleteAsync(frames, offers[frame.Read<CompleteMessage>().ItemId], hello.DeviceId,
                             cancellationToken);
                         break;
                     default:
-                        await frames.WriteControlAsync("fault", new FaultMessage(VaultFaultCodes.BadRequest,
+                        await frames.WriteControlAsync(VaultMessageTypes.Fault, new FaultMessage(VaultFaultCodes.BadRequest,
                             $"This vault does not take '{frame.Type}'."), cancellationToken);
                         return;
                 }
@@ -236,7 +236,7 @@ public sealed class VaultStandIn : IDisposable
         {
             return;
         }
-        await frames.WriteControlAsync("queue-thumbs-wanted",
+        await frames.WriteControlAsync(VaultMessageTypes.QueueThumbnailsWanted,
             new QueueThumbnailsWantedMessage(queue.Items.Select(item => item.ItemId).ToList()), cancellationToken);
         foreach (QueuedItemMessage _ in queue.Items)
         {
@@ -269,7 +269,7 @@ public sealed class VaultStandIn : IDisposable
         {
             down.Add(new ChatMessage(Guid.NewGuid().ToString("N"), true, text, DateTimeOffset.UtcNow));
         }
-        await frames.WriteControlAsync("chat-down", new ChatDownMessage(down), cancellationToken);
+        await frames.WriteControlAsync(VaultMessageTypes.ChatDown, new ChatDownMessage(down), cancellationToken);
     }
 
     /// <summary>AlreadyProtected for a file it stores; otherwise Accept from what its partial upload holds.</summary>
@@ -308,7 +308,7 @@ public sealed class VaultStandIn : IDisposable
         {
             File.Delete(partial);
             Console.WriteLine($"refused {offer.OriginalFileName}: its bytes do not match the offer");
-            await frames.WriteControlAsync("rejected", new RejectedMessage(offer.ItemId,
+            await frames.WriteControlAsync(VaultMessageTypes.Rejected, new RejectedMessage(offer.ItemId,
                 VaultFaultCodes.VerificationFailed, "The received bytes do not match the offer."), cancellationToken);
             return;
         }
@@ -326,7 +326,7 @@ public sealed class VaultStandIn : IDisposable
             JsonSerializerOptions.Web);
         await File.WriteAllTextAsync(ReceiptPath(sha256), json, cancellationToken);
         Console.WriteLine($"stored {stored} ({size} bytes), receipt {receipt.ReceiptId}");
-        await frames.WriteControlAsync("receipt", new ReceiptMessage(offer.ItemId, json), cancellationToken);
+        await frames.WriteControlAsync(VaultMessageTypes.Receipt, new ReceiptMessage(offer.ItemId, json), cancellationToken);
     }
 
     private string PartialPath(string itemId) => Path.Combine(state, "partial", FileNameOf(itemId));
