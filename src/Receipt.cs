@@ -121,7 +121,7 @@ public static class ReceiptSignatureVerifier
         {
             return new ReceiptSigningIdentity(
                 1,
-                "ECDSA-P256-SHA256",
+                ReceiptSigning.AlgorithmName,
                 "p256-sha256-" + Convert.ToHexString(hash).ToLowerInvariant(),
                 Convert.ToBase64String(publicKeySpki));
         }
@@ -181,7 +181,7 @@ public static class ReceiptSignatureVerifier
         // Only version 1 and the one algorithm name are accepted. Anything else throws before the
         // key is decoded.
         if (identity.Version != 1
-            || !string.Equals(identity.Algorithm, "ECDSA-P256-SHA256", StringComparison.Ordinal))
+            || !string.Equals(identity.Algorithm, ReceiptSigning.AlgorithmName, StringComparison.Ordinal))
             throw new InvalidDataException("Unsupported receipt-signing identity.");
         try
         {

@@ -16,7 +16,7 @@ public static class RelayIdentityProof
     public static byte[] CreateNonce()
     {
         // Thirty-two bytes from the cryptographic RNG. A new value is drawn for each challenge.
-        return RandomNumberGenerator.GetBytes(32);
+        return RandomNumberGenerator.GetBytes(VaultRelayProtocol.ChallengeNonceBytes);
     }
 
     /// <summary>Byte string actually signed for a nonce plus a direction/purpose context, so

@@ -103,14 +103,14 @@ public static class VaultRelayClient
             await ssl.AuthenticateAsClientAsync(
                 new SslClientAuthenticationOptions
                 {
-                    TargetHost = "bravira-relay",
+                    TargetHost = VaultRelayProtocol.TransportHostName,
                     EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                     // The pin above both identifies and authenticates the endpoint.
                     CertificateRevocationCheckMode = System.Security.Cryptography
                         .X509Certificates.X509RevocationMode.NoCheck,
                     ApplicationProtocols =
                     [
-                        new SslApplicationProtocol("bravira-relay/1"),
+                        new SslApplicationProtocol(VaultRelayProtocol.ApplicationProtocol),
                     ],
                 }, cancellationToken).ConfigureAwait(false);
 
@@ -123,9 +123,9 @@ public static class VaultRelayClient
             var body = challenge.Read<RelayChallengeMessage>();
             // Any version other than 1 is refused before a nonce is handed back, so no proof is
             // ever signed for a protocol this code does not speak.
-            if (body.ProtocolVersion != 1)
+            if (body.ProtocolVersion != VaultRelayProtocol.Version)
                 throw new VaultProtocolException(RelayFaultCodes.ProtocolMismatch,
-                    $"That relay speaks version {body.ProtocolVersion}; this program speaks 1.");
+                    $"That relay speaks version {body.ProtocolVersion}; this program speaks {VaultRelayProtocol.Version}.");
             return (
                 new RelayConnection(client, ssl, frames)
                 {
@@ -180,7 +180,7 @@ public static class VaultRelayClient
         await connection.Frames.WriteControlAsync(
             RelayMessageTypes.RegisterVault,
             new RelayRegisterVaultMessage(
-                1,
+                VaultRelayProtocol.Version,
                 vaultId,
                 identity.PublicKeySpkiBase64,
                 RelayIdentityProof.Sign(identity.Certificate, nonce)),
@@ -265,7 +265,7 @@ public static class VaultRelayClient
             await connection.Frames.WriteControlAsync(
                 RelayMessageTypes.OpenSession,
                 new RelayOpenSessionMessage(
-                    1,
+                    VaultRelayProtocol.Version,
                     vaultId,
                     sessionId,
                     RelayIdentityProof.Sign(identity.Certificate, nonce, sessionId)),
@@ -304,7 +304,7 @@ public static class VaultRelayClient
         try
         {
             await connection.Frames.WriteControlAsync(
-                RelayMessageTypes.ConnectToVault, new RelayConnectMessage(1, vaultId), cancellationToken)
+                RelayMessageTypes.ConnectToVault, new RelayConnectMessage(VaultRelayProtocol.Version, vaultId), cancellationToken)
                 .ConfigureAwait(false);
             await ExpectSessionReadyAsync(connection.Frames, cancellationToken).ConfigureAwait(false);
             return connection;

@@ -26,7 +26,7 @@ public sealed partial class VaultSenderConnection
             source.Seek(resumeOffset, SeekOrigin.Begin);
         }
 
-        byte[] buffer = new byte[256 * 1024];
+        byte[] buffer = new byte[VaultTransferProtocol.DefaultChunkBytes];
         long position = resumeOffset;
         // Paces the send toward the caller's bytes-per-second limit by sleeping in
         // proportion to what each chunk actually moved; changing the limit takes effect mid-file.

@@ -151,7 +151,7 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
             // replaces default validation, trust rests on the key comparison, not the host name.
             await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
             {
-                TargetHost = "bravira",
+                TargetHost = VaultTransferProtocol.TransportHostName,
                 ClientCertificates = new X509CertificateCollection { identity.Certificate },
                 EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                 // Authentication is by pinned public key, not a revocation graph.
