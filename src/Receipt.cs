@@ -162,8 +162,8 @@ public static class ReceiptSignatureVerifier
         writer.Write(receipt.Size);
         // The hash is lowercased and backslashes become slashes before signing, so "AB" against
         // "ab" or "a\b" against "a/b" still verify alike.
-        WriteCanonicalString(writer, receipt.Sha256?.ToLowerInvariant()!);
-        WriteCanonicalString(writer, receipt.StoredRelativePath?.Replace('\\', '/')!);
+        WriteCanonicalString(writer, receipt.Sha256?.ToLowerInvariant());
+        WriteCanonicalString(writer, receipt.StoredRelativePath?.Replace('\\', '/'));
         // Ticks come from the UTC value, so the same instant sent with a different offset still
         // yields identical bytes.
         writer.Write(receipt.ProtectedUtc.UtcDateTime.Ticks);
@@ -208,7 +208,7 @@ public static class ReceiptSignatureVerifier
         }
     }
 
-    private static void WriteCanonicalString(BinaryWriter writer, string value)
+    private static void WriteCanonicalString(BinaryWriter writer, string? value)
     {
         // A null field throws here instead of being written as empty. The length prefix keeps
         // adjacent strings unambiguous: "ab"+"c" and "a"+"bc" encode differently.

@@ -21,7 +21,7 @@ public static class RelayIdentityProof
 
     /// <summary>Byte string actually signed for a nonce plus a direction/purpose context, so
     /// a signature valid in one context can never be replayed in another.</summary>
-    internal static byte[] BytesToSign(byte[] nonce, string context)
+    internal static byte[] BytesToSign(byte[] nonce, string? context)
     {
         // A null context is signed as empty, so null and "" give interchangeable signatures.
         byte[] contextBytes = Encoding.UTF8.GetBytes(context ?? string.Empty);
@@ -51,7 +51,7 @@ public static class RelayIdentityProof
 
         // SignData hashes the material with SHA-256 itself, so callers pass raw material, not a
         // digest. The key is disposed after this call, so it is fetched again on every signature.
-        byte[] signature = ecdsa.SignData(BytesToSign(nonce, context!), HashAlgorithmName.SHA256);
+        byte[] signature = ecdsa.SignData(BytesToSign(nonce, context), HashAlgorithmName.SHA256);
         return Convert.ToBase64String(signature);
     }
 }

@@ -1,6 +1,7 @@
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 
 namespace BraviRa.Protocol;
 
@@ -22,9 +23,6 @@ public sealed class RelayConnection : IDisposable
         this.client = client;
         this.ssl = ssl;
         this.frames = frames;
-        // Empty until set by an initializer. DialAsync sets it to the key actually seen during the
-        // handshake.
-        RelayPublicKeySpkiBase64 = string.Empty;
     }
 
     /// <summary>The stream the paired client is spliced onto.</summary>
@@ -34,7 +32,9 @@ public sealed class RelayConnection : IDisposable
     public VaultFrameStream Frames => frames;
 
     /// <summary>The relay certificate public key this connection actually presented.</summary>
-    public string RelayPublicKeySpkiBase64 { get; init; }
+    /// <remarks>Empty until set by an initializer. DialAsync sets it to the key actually seen
+    /// during the handshake.</remarks>
+    public string RelayPublicKeySpkiBase64 { get; init; } = string.Empty;
 
     /// <summary>
     /// Disposing the SslStream also closes the network stream, because it was created with
@@ -106,8 +106,7 @@ public static class VaultRelayClient
                     TargetHost = VaultRelayProtocol.TransportHostName,
                     EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                     // The pin above both identifies and authenticates the endpoint.
-                    CertificateRevocationCheckMode = System.Security.Cryptography
-                        .X509Certificates.X509RevocationMode.NoCheck,
+                    CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
                     ApplicationProtocols =
                     [
                         new SslApplicationProtocol(VaultRelayProtocol.ApplicationProtocol),

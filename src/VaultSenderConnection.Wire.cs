@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 
 namespace BraviRa.Protocol;
@@ -30,7 +31,7 @@ public sealed partial class VaultSenderConnection
         long position = resumeOffset;
         // Paces the send toward the caller's bytes-per-second limit by sleeping in
         // proportion to what each chunk actually moved; changing the limit takes effect mid-file.
-        System.Diagnostics.Stopwatch pace = new();
+        Stopwatch pace = new();
         while (position < size)
         {
             long limit = _bytesPerSecond?.Invoke() ?? 0;
@@ -46,7 +47,7 @@ public sealed partial class VaultSenderConnection
             {
                 // A file that shrank after it was hashed and offered ends the send, rather than
                 // producing a short upload.
-                throw new System.IO.IOException("The file being sent ended earlier than its reported size.");
+                throw new IOException("The file being sent ended earlier than its reported size.");
             }
             // Measures the write only — the source read above stays
             // outside, so a disk that ran behind the limit is not charged to the wire.

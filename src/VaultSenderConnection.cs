@@ -445,7 +445,7 @@ public sealed partial class VaultSenderConnection : IAsyncDisposable
             // and other errors still propagate.
             await _frames.WriteControlAsync(VaultMessageTypes.Bye, new ByeMessage(), cancellationToken).ConfigureAwait(false);
         }
-        catch (System.IO.IOException)
+        catch (IOException)
         {
         }
     }
