@@ -12,7 +12,7 @@ public sealed record RelayConnectMessage(int ProtocolVersion, string VaultId);
 /// <summary>Relay to a receiver: a session was opened by an incoming connection.</summary>
 public sealed record RelayIncomingSenderMessage(string SessionId, string SenderAddress);
 
-/// <summary>Sender to relay: open a session to a vault, carrying a base64 signature.</summary>
+/// <summary>Vault to relay: open the session a sender asked for, carrying a base64 signature.</summary>
 public sealed record RelayOpenSessionMessage(
     int    ProtocolVersion,
     string VaultId,
